@@ -38,7 +38,7 @@ sealed class DockService : ServiceBase
  protected override void OnStop(){stopping=true;if(agent!=null&&!agent.HasExited){agent.Kill();agent.WaitForExit(10000);}}
  static void Main(string[] args)
  {
-  if(args.Length!=2||!Regex.IsMatch(args[1],"\\AServerDock-[a-f0-9]{8}\\z"))throw new ArgumentException("Invalid service arguments");
+  if(args.Length!=2||!Regex.IsMatch(args[1],"\\AGalraRix-[a-f0-9]{8}\\z"))throw new ArgumentException("Invalid service arguments");
   ServiceBase.Run(new DockService(Path.GetFullPath(args[0]),args[1]));
  }
 }
