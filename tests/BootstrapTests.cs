@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Xml.Linq;
 using Xunit;
 
 // The installer as its users start it (mono out/Bootstrap.exe, under Xvfb for the window), and the
@@ -23,8 +22,7 @@ public class BootstrapTests
             Assert.Contains("Wizard exit code 0", log);
             string desktop = Path.Combine(box.Data, "Server Dock Desktop", "ServerDockDesktop.exe");
             Assert.True(File.Exists(desktop));
-            string run64 = Path.Combine(box.Dir, "home", ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
-            Assert.Equal("\"" + desktop + "\" --minimized", XDocument.Load(run64).Root.Element("value").Value);
+            Assert.Equal("\"" + desktop + "\" --minimized", box.RunValue("ServerDockDesktop"));
             Assert.Empty(Directory.GetDirectories(box.Tmp, "ServerDock-Setup-*"));
         }
     }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using Xunit;
 
 // DockStartup --startup's Desktop step, against the site stand-in on this machine.
@@ -9,13 +8,6 @@ public class DesktopTests
     static string Panel(Sandbox box) { return Path.Combine(box.Data, "GalraRix Desktop", "GalraRixDesktop.exe"); }
 
     static string PanelLog(Sandbox box) { return Path.Combine(box.Data, "GalraRix Desktop", "panel.log"); }
-
-    static string RunValue(Sandbox box)
-    {
-        string values = Path.Combine(box.Dir, "home", ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
-        if (!File.Exists(values)) return null;
-        return XDocument.Load(values).Root.Elements("value").Where(v => (string)v.Attribute("name") == "GalraRixDesktop").Select(v => v.Value).FirstOrDefault();
-    }
 
     static System.Diagnostics.Process StartSite(Sandbox box, string installer)
     {
@@ -31,7 +23,7 @@ public class DesktopTests
         {
             var site = StartSite(box, Path.Combine(box.Root, "GalraRix-Desktop-setup.exe"));
             Assert.Equal(0, box.Mono("DockStartup.exe", "--startup " + Sandbox.Service).Item1);
-            Assert.Equal("\"" + Panel(box) + "\" --minimized", RunValue(box));
+            Assert.Equal("\"" + Panel(box) + "\" --minimized", box.RunValue("GalraRixDesktop"));
             Assert.Equal("--minimized\n", File.ReadAllText(PanelLog(box)));
 
             File.Delete(PanelLog(box));
@@ -53,7 +45,7 @@ public class DesktopTests
             Directory.CreateDirectory(Path.Combine(box.Config, "net.galrarix.desktop"));
             File.WriteAllText(Path.Combine(box.Config, "net.galrarix.desktop", "settings.json"), "{\"autostart_initialized\": true}");
             Assert.Equal(0, box.Mono("DockStartup.exe", "--startup " + Sandbox.Service).Item1);
-            Assert.Null(RunValue(box));
+            Assert.Null(box.RunValue("GalraRixDesktop"));
             Assert.False(File.Exists(PanelLog(box)));
         }
     }
@@ -71,7 +63,7 @@ public class DesktopTests
             File.WriteAllBytes(installer, bytes);
             Assert.Equal(0, box.Mono("DockStartup.exe", "--startup " + Sandbox.Service).Item1);
             Assert.False(File.Exists(Panel(box)));
-            Assert.Null(RunValue(box));
+            Assert.Null(box.RunValue("GalraRixDesktop"));
             Assert.Empty(Directory.GetFiles(box.Tmp, "GalraRix-Desktop-*.exe"));
         }
     }

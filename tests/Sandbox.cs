@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -81,6 +82,16 @@ sealed class Sandbox : IDisposable
     {
         string image = "\"" + Path.Combine(Root, "DockService.exe") + "\" \"" + Root + "\" " + name;
         Assert.Equal(0, Run(Path.Combine(Repo, "stubs", "sc-create"), name + " " + start + " '" + image + "'").Item1);
+    }
+
+    // A value of HKCU's Run key, from Mono's registry in this sandbox's HOME.
+    public string RunValue(string name)
+    {
+        string values = Path.Combine(Dir, "home", ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
+        if (!File.Exists(values)) return null;
+        foreach (XElement value in XDocument.Load(values).Root.Elements("value"))
+            if ((string)value.Attribute("name") == name) return value.Value;
+        return null;
     }
 
     public static string Repo { get { return Path.GetDirectoryName(Out); } }
