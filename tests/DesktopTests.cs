@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using Xunit;
 
 // DockStartup --startup's Desktop step, against the site stand-in on this machine.
