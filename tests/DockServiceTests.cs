@@ -9,7 +9,7 @@ public class DockServiceTests
     {
         using (var box = new Sandbox("my root"))
         {
-            var service = box.StartService(box.Root, Sandbox.Service);
+            var service = box.StartService(Sandbox.Service);
             Assert.Equal("agent running for --root " + box.Root, service.StandardOutput.ReadLine());
             int agent = Assert.Single(box.Agents());
             Sandbox.kill(service.Id, Sandbox.SIGTERM);
@@ -23,7 +23,7 @@ public class DockServiceTests
     {
         using (var box = new Sandbox())
         {
-            var service = box.StartService(box.Root, Sandbox.Service);
+            var service = box.StartService(Sandbox.Service);
             Assert.StartsWith("agent running", service.StandardOutput.ReadLine());
             Sandbox.kill(Assert.Single(box.Agents()), Sandbox.SIGKILL);
             Assert.True(service.WaitForExit(30000));
@@ -40,7 +40,7 @@ public class DockServiceTests
             string id = Sandbox.Active.ToUpperInvariant();
             Directory.Move(Path.Combine(box.Root, "releases", Sandbox.Active), Path.Combine(box.Root, "releases", id));
             File.WriteAllText(Path.Combine(box.Root, "installation.json"), "{\"active\": \"" + id + "\"}");
-            var service = box.StartService(box.Root, Sandbox.Service);
+            var service = box.StartService(Sandbox.Service);
             Assert.True(service.WaitForExit(30000));
             Assert.Equal(1, service.ExitCode);
             Assert.Empty(box.Agents());
@@ -54,7 +54,7 @@ public class DockServiceTests
     {
         using (var box = new Sandbox())
         {
-            var service = box.StartService(box.Root, name);
+            var service = box.StartService(name);
             Assert.True(service.WaitForExit(30000));
             Assert.Equal(1, service.ExitCode);
             Assert.Empty(box.Agents());

@@ -11,7 +11,7 @@ public class DockStartupTests
         {
             box.Register(Sandbox.Service, 3);
             Assert.Equal(4, box.Mono("DockStartup.exe", "--check " + Sandbox.Service).Item1);
-            var service = box.StartService(box.Root, Sandbox.Service);
+            var service = box.StartService(Sandbox.Service);
             Assert.StartsWith("agent running", service.StandardOutput.ReadLine());
             Assert.Equal(0, box.Mono("DockStartup.exe", "--check " + Sandbox.Service).Item1);
             Assert.Equal(3, box.Mono("DockStartup.exe", "--check GalraRix-99999999").Item1);

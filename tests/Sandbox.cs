@@ -73,9 +73,9 @@ sealed class Sandbox : IDisposable
 
     // The service in the foreground, as mono-service runs it (its wrapper script cannot pass a
     // root with a space).
-    public Process StartService(string root, string name)
+    public Process StartService(string name)
     {
-        return Start("mono", "/usr/lib/mono/4.5/mono-service.exe -l:" + LockFile(name) + " \"" + Path.Combine(Root, "DockService.exe") + "\" \"" + root + "\" " + name);
+        return Start("mono", "/usr/lib/mono/4.5/mono-service.exe -l:" + LockFile(name) + " \"" + Path.Combine(Root, "DockService.exe") + "\" \"" + Root + "\" " + name);
     }
 
     public void Register(string name, int start)
