@@ -321,12 +321,14 @@ internal static class DockStartup {
             }
             string command = deleteFiles ? DeleteCommand(root) : null;
             if (command != null) {
+                Tell("GalraRix удалён. Папка\n" + root + "\nбудет удалена через несколько секунд. Файлы, занятые ещё работающими играми, останутся — удали их вручную после остановки игр.", 0x40);
+                // cmd starts only once the message is closed, so its pause outlasts this program and
+                // the unelevated parent that waits for it.
                 Process.Start(new ProcessStartInfo("cmd.exe", command) {
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System),
                     UseShellExecute = false,
                     CreateNoWindow = true,
                 });
-                Tell("GalraRix удалён. Папка\n" + root + "\nбудет удалена через несколько секунд. Файлы, занятые ещё работающими играми, останутся — удали их вручную после остановки игр.", 0x40);
             } else if (deleteFiles) {
                 Tell("GalraRix удалён: служба, автозапуск и правила брандмауэра убраны. Папку\n" + root + "\nне удалось удалить автоматически — удали её вручную.", 0x30);
             } else {

@@ -259,8 +259,16 @@ internal class Bootstrap
             // existing target, so the first write is a Move.
             string tmp = progressFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllText(tmp, json, new UTF8Encoding(false));
-            if (File.Exists(progressFile)) File.Replace(tmp, progressFile, null);
-            else File.Move(tmp, progressFile);
+            try
+            {
+                if (File.Exists(progressFile)) File.Replace(tmp, progressFile, null);
+                else File.Move(tmp, progressFile);
+            }
+            catch
+            {
+                // A failed swap would leave the uniquely named temp file behind.
+                File.Delete(tmp);
+            }
         }
         catch { }
     }
