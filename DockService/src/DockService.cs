@@ -14,11 +14,11 @@ sealed class DockService : ServiceBase
  DockService(string path, string name){root=path;ServiceName=name;CanStop=true;AutoLog=true;}
  protected override void OnStart(string[] args)
  {
-  var d=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"installation.json")));
+  var manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"installation.json")));
   // The release id must be exactly 20 lowercase hex characters, so it cannot add separators or
   // ".." to the release path.
-  var r=(string)d["active"];if(!Regex.IsMatch(r,"\\A[a-f0-9]{20}\\z"))throw new InvalidOperationException("Invalid release");
-  var release=Path.Combine(root,"releases",r);
+  var active=(string)manifest["active"];if(!Regex.IsMatch(active,"\\A[a-f0-9]{20}\\z"))throw new InvalidOperationException("Invalid release");
+  var release=Path.Combine(root,"releases",active);
   agent=new Process{StartInfo=new ProcessStartInfo(Path.Combine(release,"runtime","python.exe"),Quote(Path.Combine(release,"app","runtime_entry.py"))+" --root "+Quote(root)){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true}};
   // The stopping flag keeps a kill from OnStop from being treated as a crash; an exit on its own
   // ends the service with code 1.
