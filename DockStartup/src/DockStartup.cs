@@ -88,7 +88,7 @@ internal static class DockStartup {
         string temp = null;
         try {
             try {
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 string json;
                 var meta = (HttpWebRequest)WebRequest.Create(DesktopOrigin + "/api/public");
                 meta.UserAgent = "GalraRix/1.0";
@@ -353,7 +353,7 @@ internal static class DockStartup {
                 if (args[0] == "--check") return service.Status == ServiceControllerStatus.Running ? 0 : 4;
                 // A failure to start the service does not stop the desktop step below.
                 try {
-                    object start = Microsoft.Win32.Registry.GetValue(
+                    object start = Registry.GetValue(
                         "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\" + name, "Start", null);
                     // A Start value of 2 in the service's registry key means automatic start.
                     EnsureStarted(start is int && (int)start == 2, () => service.Status, () => {
