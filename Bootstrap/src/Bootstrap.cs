@@ -643,9 +643,8 @@ internal class Bootstrap
         if (string.IsNullOrEmpty(progressFile) || !Path.IsPathRooted(progressFile) ||
             !progressFile.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
         {
-            string dataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            progressFile = string.IsNullOrEmpty(dataDir) ? null
-                : Path.Combine(dataDir, "ServerDock", "setup-progress.json");
+            progressFile = string.IsNullOrEmpty(localData) ? null
+                : Path.Combine(localData, "ServerDock", "setup-progress.json");
         }
         bool skipDesktop = Array.Exists(Environment.GetCommandLineArgs(),
             a => a.Equals("/nodesktop", StringComparison.OrdinalIgnoreCase));
@@ -940,15 +939,15 @@ internal class Bootstrap
                 if (environment != null) otherLocalAppData = environment.GetValue("LOCALAPPDATA") as string;
             }
             if (string.IsNullOrEmpty(otherLocalAppData) || !Path.IsPathRooted(otherLocalAppData)) return;
-            string desktopExe2 = Path.Combine(otherLocalAppData, "Server Dock Desktop", "ServerDockDesktop.exe");
-            if (!File.Exists(desktopExe2)) return;
+            string otherDesktopExe = Path.Combine(otherLocalAppData, "Server Dock Desktop", "ServerDockDesktop.exe");
+            if (!File.Exists(otherDesktopExe)) return;
             // The second Run entry lives in the other user's hive, so it starts their own copy of
             // the Desktop app at their logon.
             using (RegistryKey run = Registry.Users.CreateSubKey(sid +
                 @"\Software\Microsoft\Windows\CurrentVersion\Run"))
             {
                 if (run != null && run.GetValue("ServerDockDesktop") == null) {
-                    run.SetValue("ServerDockDesktop", "\"" + desktopExe2 + "\" --minimized",
+                    run.SetValue("ServerDockDesktop", "\"" + otherDesktopExe + "\" --minimized",
                         RegistryValueKind.String);
                 }
             }
