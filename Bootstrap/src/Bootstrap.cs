@@ -669,7 +669,7 @@ internal class Bootstrap
             Guid.NewGuid().ToString("N"));
         try
         {
-            // 1. Extract the payload.
+            // Extract the payload.
             Report("extract", 0, "Распаковка установщика…");
             using (Stream payload = Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("payload.zip"))
@@ -737,10 +737,10 @@ internal class Bootstrap
                 }
             }
 
-            // 1б. Visual C++ runtime for the bundled tools.
+            // Visual C++ runtime for the bundled tools.
             EnsureVcRedist(root);
 
-            // 1в. Server Dock Desktop, when its installer is bundled and
+            // Server Dock Desktop, when its installer is bundled and
             // /nodesktop was not given.
             string desktopSetup = Path.Combine(root, "desktop", "ServerDock-Desktop-setup.exe");
             // The checksum check applies only when the Desktop installer is present and not
@@ -771,7 +771,7 @@ internal class Bootstrap
 
             EnsureDesktopAutostart(otherUser);
 
-            // 2. Hand over to the wizard and wait.
+            // Hand over to the wizard and wait.
             Report("wizard-start", -1, "Запуск мастера установки…");
             string python = Path.Combine(root, "runtime", "pythonw.exe");
             string wizard = Path.Combine(root, "app", "setup_wizard.py");
